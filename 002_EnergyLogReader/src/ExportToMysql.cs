@@ -2,7 +2,7 @@ using System;
 using System.Data;
 using System.Windows.Forms;
 using MySql.Data.MySqlClient;
-using VELReader;
+using PelveTia.VELReader;
 
 namespace EnergyLogReader
 {
