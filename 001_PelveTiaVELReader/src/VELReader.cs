@@ -218,7 +218,8 @@ namespace PelveTia.VELReader
                         // the new start time.
                         iInsert = 0;
                     }
-
+                    // The marker and its start time are not a reading.
+                    continue;
                 }
 
                 // End of file data reached...
