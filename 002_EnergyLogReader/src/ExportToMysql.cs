@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Windows.Forms;
 using MySql.Data.MySqlClient;
@@ -142,6 +143,43 @@ namespace EnergyLogReader
                 checkReader.Close();
             }
             return false;
+        }
+        //######################################################
+
+        /// <summary>
+        /// Writes one row per log line into the log table. Returns the count of rows written, or
+        /// -1 when the log table or its view is missing and nothing is written.
+        /// </summary>
+        public int Export(List<VELReader.LogLine> log)
+        {
+            MySqlPrepare();
+            _mysqlConnection.Open();
+            try
+            {
+                if (!this.TableCheck()) { return -1; }
+
+                string insertQuery = "INSERT INTO " + this._sLogTable
+                + " (LogTime, FileTime, Voltage, Current, PowerFactor, HexDataString)"
+                + " VALUES (@logTime, @fileTime, @voltage, @current, @powerFactor, @hexDataString);";
+
+                int iRows = 0;
+                foreach (VELReader.LogLine ll in log)
+                {
+                    MySqlCommand insertCmd = new MySqlCommand(insertQuery, this._mysqlConnection);
+                    insertCmd.Parameters.AddWithValue("@logTime", ll.LogTime);
+                    insertCmd.Parameters.AddWithValue("@fileTime", ll.FileTime);
+                    insertCmd.Parameters.AddWithValue("@voltage", ll.Voltage);
+                    insertCmd.Parameters.AddWithValue("@current", ll.Current);
+                    insertCmd.Parameters.AddWithValue("@powerFactor", ll.PowerFactor);
+                    insertCmd.Parameters.AddWithValue("@hexDataString", ll.HexDataString);
+                    iRows += insertCmd.ExecuteNonQuery();
+                }
+                return iRows;
+            }
+            finally
+            {
+                _mysqlConnection.Close();
+            }
         }
         //######################################################
 
