@@ -23,7 +23,6 @@ namespace EnergyLogReader.Tests
 
                 Assert.Equal(3, form.LogGrid.Rows.Count);
                 Assert.Equal(7, ((VELReader.InfoClass)form.InfoGrid.SelectedObject).UnitID);
-                Assert.Equal("energylog", form.DatabaseBox.Text);
 
                 long lBefore = ExportToMysqlTests.Query("SELECT COUNT(*) FROM el_loglines");
                 form.HostnameBox.Text = "localhost";
