@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using MySql.Data.MySqlClient;
 using PelveTia.VELReader;
 using Xunit;
