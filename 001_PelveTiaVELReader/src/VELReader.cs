@@ -134,8 +134,16 @@ namespace PelveTia.VELReader
             {
                 // The start time is stored as month, day, year minus 2000, hour, minute. For
                 // example, bytes 03 0F 0A 0E 1E give 2010-03-15 14:30. Out-of-range values throw
-                // from the DateTime constructor.
-                dtFileTime = new DateTime((bFileBuffer[2] + 2000), bFileBuffer[0], bFileBuffer[1], bFileBuffer[3], bFileBuffer[4], 0);
+                // from the DateTime constructor, after the file is closed.
+                try
+                {
+                    dtFileTime = new DateTime((bFileBuffer[2] + 2000), bFileBuffer[0], bFileBuffer[1], bFileBuffer[3], bFileBuffer[4], 0);
+                }
+                catch (ArgumentOutOfRangeException)
+                {
+                    bdr.Close();
+                    throw;
+                }
             }
             else
             {
@@ -212,7 +220,16 @@ namespace PelveTia.VELReader
                     
                     if (iNLDT == 5)
                     {
-                        DateTime dNDATE = new DateTime((bNewLogDateTime[2] + 2000), bNewLogDateTime[0], bNewLogDateTime[1], bNewLogDateTime[3], bNewLogDateTime[4], 0);
+                        DateTime dNDATE;
+                        try
+                        {
+                            dNDATE = new DateTime((bNewLogDateTime[2] + 2000), bNewLogDateTime[0], bNewLogDateTime[1], bNewLogDateTime[3], bNewLogDateTime[4], 0);
+                        }
+                        catch (ArgumentOutOfRangeException)
+                        {
+                            bdr.Close();
+                            throw;
+                        }
                         dtFileTime = dNDATE;
                         // Minute numbering restarts, so entries after the marker are stamped from
                         // the new start time.
