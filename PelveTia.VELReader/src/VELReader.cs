@@ -160,15 +160,11 @@ namespace PelveTia.VELReader
             while (bdr.Read(bLogBuffer, 0, 5) == 5)
             {
 
-                string sHexIn = "";
-
                 // Convert to 5 byte long buffers back into 4 byte values for os/CPU conversion
 
                 byte[] bBuffer0 = new byte[] { 0x00, 0x00, bLogBuffer[0], bLogBuffer[1] };
                 byte[] bBuffer1 = new byte[] { 0x00, 0x00, bLogBuffer[2], bLogBuffer[3] };
                 byte[] bBuffer2 = new byte[] { 0x00, 0x00, 0x00, bLogBuffer[4] };
-
-                sHexIn = "";
 
                 // Data is Big-endian; reverse the bytes on Little-endian systems
                 if (BitConverter.IsLittleEndian)
@@ -183,17 +179,13 @@ namespace PelveTia.VELReader
                 decimal dVoltage = ((decimal)BitConverter.ToInt32(bBuffer0, 0) / 10);
                 decimal dCurrent = ((decimal)BitConverter.ToInt32(bBuffer1, 0) / 1000);
                 decimal dPowerFactor = ((decimal)BitConverter.ToInt32(bBuffer2, 0) / 100);
-                decimal dVA = dVoltage * dCurrent;
-                decimal dW = dVA * dPowerFactor;
 
                 // Construct a basic Hex. string
-                string sOut = string.Empty;
+                string sHexIn = string.Empty;
                 foreach (byte b in bLogBuffer)
                 {
-                    string hexOut = String.Format("{0:X2}", b);
-                    sOut += hexOut;
+                    sHexIn += String.Format("{0:X2}", b);
                 }
-                sHexIn = sOut;
 
                 // These ranges only decide whether a record can be a marker. A reading outside
                 // them that is not a marker is still logged.
@@ -220,17 +212,15 @@ namespace PelveTia.VELReader
                     
                     if (iNLDT == 5)
                     {
-                        DateTime dNDATE;
                         try
                         {
-                            dNDATE = new DateTime((bNewLogDateTime[2] + 2000), bNewLogDateTime[0], bNewLogDateTime[1], bNewLogDateTime[3], bNewLogDateTime[4], 0);
+                            dtFileTime = new DateTime((bNewLogDateTime[2] + 2000), bNewLogDateTime[0], bNewLogDateTime[1], bNewLogDateTime[3], bNewLogDateTime[4], 0);
                         }
                         catch (ArgumentOutOfRangeException)
                         {
                             bdr.Close();
                             throw;
                         }
-                        dtFileTime = dNDATE;
                         // Minute numbering restarts, so entries after the marker are stamped from
                         // the new start time.
                         iInsert = 0;
@@ -302,7 +292,6 @@ namespace PelveTia.VELReader
                 // properties then read zeros from them.
                 bdr.Read(b, 0, 102);
 
-                _bBuffer = new byte[b.Length];
                 _bBuffer = b;
 
                 bdr.Close();
