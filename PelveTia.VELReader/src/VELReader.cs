@@ -125,7 +125,7 @@ namespace PelveTia.VELReader
             bdr.Read(bBuffer, 0, 3);
             int iInsert = 0;
 
-            DateTime dtFileTime = System.DateTime.Now;
+            DateTime dtStartTime = System.DateTime.Now;
 
             // Get file creation date and time
             byte[] bFileBuffer = new byte[5];
@@ -137,7 +137,7 @@ namespace PelveTia.VELReader
                 // from the DateTime constructor, after the file is closed.
                 try
                 {
-                    dtFileTime = new DateTime((bFileBuffer[2] + 2000), bFileBuffer[0], bFileBuffer[1], bFileBuffer[3], bFileBuffer[4], 0);
+                    dtStartTime = new DateTime((bFileBuffer[2] + 2000), bFileBuffer[0], bFileBuffer[1], bFileBuffer[3], bFileBuffer[4], 0);
                 }
                 catch (ArgumentOutOfRangeException)
                 {
@@ -151,7 +151,7 @@ namespace PelveTia.VELReader
                 return;
             }
 
-            DateTime dtLogTime = dtFileTime;
+            DateTime dtFileTime = dtStartTime;
 
             // Read and conver each 5 bytes of data into power measurements
             byte[] bLogBuffer = new byte[5];
@@ -214,7 +214,7 @@ namespace PelveTia.VELReader
                     {
                         try
                         {
-                            dtFileTime = new DateTime((bNewLogDateTime[2] + 2000), bNewLogDateTime[0], bNewLogDateTime[1], bNewLogDateTime[3], bNewLogDateTime[4], 0);
+                            dtStartTime = new DateTime((bNewLogDateTime[2] + 2000), bNewLogDateTime[0], bNewLogDateTime[1], bNewLogDateTime[3], bNewLogDateTime[4], 0);
                         }
                         catch (ArgumentOutOfRangeException)
                         {
@@ -236,7 +236,7 @@ namespace PelveTia.VELReader
                 }
 
                 // else... voltage data must be where its expected to be...
-                LogLine ll = new LogLine(dtFileTime.AddMinutes(iInsert), dVoltage, dCurrent, dPowerFactor, sHexIn, dtLogTime);
+                LogLine ll = new LogLine(dtStartTime.AddMinutes(iInsert), dVoltage, dCurrent, dPowerFactor, sHexIn, dtFileTime);
                 Log.Add(ll);
                 iInsert++;
             }
